@@ -44,7 +44,6 @@ public sealed class MouseHighlightWindow : Window
         ResizeMode = ResizeMode.NoResize;
         SizeToContent = SizeToContent.WidthAndHeight;
         Content = circle;
-        Apply(false, colorIndex, sizeIndex);
         timer.Tick += (_, _) => Follow();
         SourceInitialized += (_, _) => OverlayWindow.SetClickThrough(this, true);
         Closed += (_, _) => timer.Stop();
