@@ -64,6 +64,7 @@ public sealed class ShortcutManager : IDisposable
         }
         catch (IOException) { }
         catch (JsonException) { }
+        catch (UnauthorizedAccessException) { }
         Register();
     }
 
