@@ -1,7 +1,3 @@
-using System.Windows;
-using System.Windows.Input;
-using System.Windows.Media;
-
 namespace EpicPen;
 
 /// <summary>

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using Forms = System.Windows.Forms;
 
 namespace EpicPen;
 
