@@ -112,7 +112,7 @@ public sealed class ShortcutManager : IDisposable
         }
         // wParam carries the hotkey id; removing the base gives the index into Names.
         var index = wParam.ToInt32() - 0x1004;
-        if (index is < 0 || index >= Names.Length)
+        if (index < 0 || index >= Names.Length)
         {
             return 0;
         }
